@@ -145,7 +145,7 @@ namespace FlacSharp
 
             // `samples` is cast to uint, so a negative count wraps to a very large value. A false
             // result throws only when the encoder state is no longer OK.
-            if (!StreamEncoderInternal.NativeMethods.FLAC__stream_encoder_process(_encoder, ref buffer, (uint)samples))
+            if (!StreamEncoderInternal.NativeMethods.FLAC__stream_encoder_process_interleaved(_encoder, buffer, (uint)samples))
                 CheckState();
         }
 
@@ -343,7 +343,7 @@ namespace FlacSharp.StreamEncoderInternal
         internal static extern IntPtr FLAC__stream_encoder_new();
 
         [DllImport(FlacDll, CallingConvention = CallingConvention.Cdecl)]
-        internal static extern bool FLAC__stream_encoder_process(IntPtr encoder, ref int[] buffer, uint samples);
+        internal static extern bool FLAC__stream_encoder_process_interleaved(IntPtr encoder, int[] buffer, uint samples);
 
         [DllImport(FlacDll, CallingConvention = CallingConvention.Cdecl)]
         internal static extern bool FLAC__stream_encoder_set_bits_per_sample(IntPtr encoder, uint value);
