@@ -26,12 +26,8 @@ namespace FlacSharp.Tests
                 encoder.Process(Sine(channels, 3000), 3000);
                 encoder.Finish();
 
-                var stream = Join(writes);
-                Assert.Equal("fLaC", Encoding.ASCII.GetString(stream, 0, 4));
-                Assert.Equal(0, stream[4] & 0x7F);
-                Assert.Equal(channels, (stream[20] >> 1 & 7) + 1);
+                AssertStream(writes, channels, 8000);
                 var frames = writes.Where(w => w.Samples > 0).ToList();
-                Assert.Equal(8000, frames.Sum(w => w.Samples));
                 Assert.Equal(Enumerable.Range(0, frames.Count), frames.Select(w => w.CurrentFrame));
                 Assert.All(frames, w => Assert.Equal(new byte[] { 0xFF, 0xF8 }, w.Buffer.Take(2)));
             }
@@ -84,7 +80,7 @@ namespace FlacSharp.Tests
                 encoder.Channels = 1;
                 encoder.Process(Sine(1, 100), 100);
                 encoder.Finish();
-                Assert.Equal(100, writes.Sum(w => w.Samples));
+                AssertStream(writes, 1, 100);
             }
         }
 
@@ -125,7 +121,7 @@ namespace FlacSharp.Tests
                 encoder.Verify = true;
                 encoder.Process(Sine(2, 10000), 10000);
                 encoder.Finish();
-                Assert.Equal(10000, writes.Sum(w => w.Samples));
+                AssertStream(writes, 2, 10000);
             }
         }
 
@@ -154,11 +150,7 @@ namespace FlacSharp.Tests
                 encoder.Channels = 2;
                 encoder.Process(Sine(2, 3000), 3000);
                 encoder.Finish();
-
-                var stream = Join(writes);
-                Assert.Equal("fLaC", Encoding.ASCII.GetString(stream, 0, 4));
-                Assert.Equal(2, (stream[20] >> 1 & 7) + 1);
-                Assert.Equal(3000, writes.Sum(w => w.Samples));
+                AssertStream(writes, 2, 3000);
             }
         }
 
@@ -206,6 +198,19 @@ namespace FlacSharp.Tests
                 var ex = Assert.Throws<InvalidOperationException>(() => encoder.Process(new int[10], 10));
                 Assert.Equal(status, ex.Message);
             }
+        }
+
+        /// <summary>
+        /// Checks that the writes begin with "fLaC" and a STREAMINFO of the given channels, and that
+        /// their frames hold the given samples per channel.
+        /// </summary>
+        private static void AssertStream(List<StreamEncoderWriteEventArgs> writes, int channels, int samples)
+        {
+            var stream = Join(writes);
+            Assert.Equal("fLaC", Encoding.ASCII.GetString(stream, 0, 4));
+            Assert.Equal(0, stream[4] & 0x7F);
+            Assert.Equal(channels, (stream[20] >> 1 & 7) + 1);
+            Assert.Equal(samples, writes.Sum(w => w.Samples));
         }
 
         private static int EncodedSize(Action<StreamEncoder> setting, int[] buffer)
