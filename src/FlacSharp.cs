@@ -171,17 +171,17 @@ namespace FlacSharp
 
         public void DisableConstantSubframes(bool value)
         {
-            StreamEncoderInternal.NativeMethods.FLAC__stream_encoder_disable_constant_subframes(_encoder, value);
+            CheckPreInit(StreamEncoderInternal.NativeMethods.FLAC__stream_encoder_disable_constant_subframes(_encoder, value));
         }
 
         public void DisableFixedSubframes(bool value)
         {
-            StreamEncoderInternal.NativeMethods.FLAC__stream_encoder_disable_fixed_subframes(_encoder, value);
+            CheckPreInit(StreamEncoderInternal.NativeMethods.FLAC__stream_encoder_disable_fixed_subframes(_encoder, value));
         }
 
         public void DisableVerbatimSubframes(bool value)
         {
-            StreamEncoderInternal.NativeMethods.FLAC__stream_encoder_disable_verbatim_subframes(_encoder, value);
+            CheckPreInit(StreamEncoderInternal.NativeMethods.FLAC__stream_encoder_disable_verbatim_subframes(_encoder, value));
         }
 
         /// <summary>
