@@ -188,9 +188,9 @@ namespace FlacSharp
         /// libFLAC setters return false when the encoder is already initialized, which is the only
         /// failure this reports.
         /// </summary>
-        private void CheckPreInit(bool value)
+        private void CheckPreInit(bool accepted)
         {
-            if (!value)
+            if (!accepted)
                 throw new InvalidOperationException("Stream encoder is already initialized.");
         }
 
@@ -199,9 +199,9 @@ namespace FlacSharp
         /// </summary>
         private void CheckState()
         {
-            StreamEncoderInternal.EncoderState value = StreamEncoderInternal.NativeMethods.FLAC__stream_encoder_get_state(_encoder);
-            if (value != StreamEncoderInternal.EncoderState.OK)
-                throw new InvalidOperationException(value.ToString());
+            StreamEncoderInternal.EncoderState state = StreamEncoderInternal.NativeMethods.FLAC__stream_encoder_get_state(_encoder);
+            if (state != StreamEncoderInternal.EncoderState.OK)
+                throw new InvalidOperationException(state.ToString());
         }
 
         /// <summary>
